@@ -82,7 +82,7 @@ namespace DynamicV2
             List<string> varnames = new List<string>();
 
             EventInfo[] Ev = Patient.GetType().GetEvents();
-            Icon imageIcon = Icon.FromHandle(new Bitmap(new ToolboxBitmapAttribute(Ev[0].GetType()).GetImage(Ev[0])).GetHicon());
+            Icon imageIcon = Icon.FromHandle(new Bitmap(new ToolboxBitmapAttribute(Ev[0].GetType()).GetImage(Ev[0]) ?? new Bitmap(16, 16)).GetHicon());
 
             ImageList ilist = new ImageList();
             ilist.Images.Add("Event", imageIcon);
@@ -94,7 +94,7 @@ namespace DynamicV2
             foreach (Control cc in ch)
             {
                 counter++;
-                Icon imageIcon2 = Icon.FromHandle(new Bitmap(new ToolboxBitmapAttribute(cc.GetType()).GetImage(cc)).GetHicon());
+                Icon imageIcon2 = Icon.FromHandle(new Bitmap(new ToolboxBitmapAttribute(cc.GetType()).GetImage(cc) ?? new Bitmap(16, 16)).GetHicon());
                 if (cc.Name == "Mainwindow")
                 {
                     imageIcon2 = (cc as Form).Icon;

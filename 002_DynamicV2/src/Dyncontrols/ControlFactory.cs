@@ -11,7 +11,7 @@ using System.Windows.Forms;
 
 namespace Dyncontrols
 {
-    public class ControlFactory
+    public static class ControlFactory
     {
         /// <summary>
         /// create a control
@@ -121,7 +121,7 @@ namespace Dyncontrols
         /// </summary>
         /// <param name="parent"></param>
         /// <returns></returns>
-        private static IEnumerable<Control> GetSelfAndChildrenRecursive(Control parent)
+        public static IEnumerable<Control> GetSelfAndChildrenRecursive(this Control parent)
         {
             List<Control> controlsList = new List<Control>();
             foreach (Control child in parent.Controls)
