@@ -38,7 +38,7 @@ namespace DynamicV2
             Control new_ctrl =ControlFactory.CloneCtrl(tocopy);
             tocopy.Parent = null;
             tocopy = null;
-            foreach(Control ctrl in originalcontrols)
+            foreach(Control ctrl in originalcontrols.Cast<Control>().ToArray())
             {
                 ctrl.Parent = new_ctrl;
             }
@@ -326,7 +326,7 @@ namespace DynamicV2
         {
             CSharpCodeProvider cprov =
                 new CSharpCodeProvider(new Dictionary<string, string> { { "CompilerVersion", "v3.5" } });
-            CompilerParameters cp = new CompilerParameters { GenerateInMemory = false, GenerateExecutable = false };
+            CompilerParameters cp = new CompilerParameters { GenerateInMemory = false, GenerateExecutable = false, WarningLevel = 0 };
             cp.ReferencedAssemblies.Add(@"System.dll");
             cp.ReferencedAssemblies.Add("System.Windows.Forms.dll");
             cp.ReferencedAssemblies.Add(@"System.Drawing.dll");
