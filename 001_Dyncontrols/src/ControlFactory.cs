@@ -53,7 +53,7 @@ namespace Dyncontrols
                 {
                     try
                     {
-                        if (property.PropertyType.IsSerializable && property.PropertyType != typeof(Form[]))
+                        if (property.PropertyType.IsSerializable && property.PropertyType != typeof(Form[]) && property.PropertyType != typeof(Cursor))
                         {
                             propertyList.Add(property.Name, property.GetValue(ctrl));
                         }

@@ -3,20 +3,10 @@ using System.Reflection;
 using System.Windows.Forms;
 using DynamicV2;
 using Xunit;
+using static MainwindowTests;
 
 public class CodeeditorTests
 {
-    private static Control Find(Form form, string name)
-    {
-        return form.Controls.Find(name, true).Single();
-    }
-
-    private static Codeeditor OpenEditor(Control control)
-    {
-        control.ContextMenuStrip.Items[0].PerformClick();
-        return Application.OpenForms.OfType<Codeeditor>().Last();
-    }
-
     private static TextBox Code(Codeeditor editor)
     {
         return (TextBox)editor.Controls["syntaxEdit1"];
@@ -100,24 +90,32 @@ public class CodeeditorTests
     }
 
     [Fact]
-    public void ClosingAppliesCodeAndReopeningKeepsIt()
+    public void ClosingAppliesCodeToTheLiveForm()
+    {
+        using (var form = new Mainwindow())
+        {
+            form.Show();
+            var button = (Button)Find(form, "button1");
+            WriteClickHandler(button);
+            button.PerformClick();
+            Assert.Equal("clicked", Find(form, "textBox1").Text);
+            Assert.Contains("textBox1.Text = \"clicked\";", (string)button.Tag);
+        }
+    }
+
+    [Fact]
+    public void ReopeningKeepsCodeOnAFreshCloneWithItsChildren()
     {
         using (var form = new Mainwindow())
         {
             form.Show();
             var button = Find(form, "button1");
             WriteClickHandler(button);
-            ((Button)button).PerformClick();
-            Assert.Equal("clicked", Find(form, "textBox1").Text);
-            var code = (string)button.Tag;
-            Assert.Contains("textBox1.Text = \"clicked\";", code);
-
             var editor = OpenEditor(button);
             Assert.Contains("textBox1.Text = \"clicked\";", Code(editor).Text);
             var newButton = (Button)Find(form, "button1");
             Assert.NotSame(button, newButton);
             editor.Close();
-            Find(form, "textBox1").Text = "";
             newButton.PerformClick();
             Assert.Equal("clicked", Find(form, "textBox1").Text);
 

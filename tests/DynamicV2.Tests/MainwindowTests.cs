@@ -8,12 +8,12 @@ using Xunit;
 
 public class MainwindowTests
 {
-    private static Control Find(Form form, string name)
+    internal static Control Find(Form form, string name)
     {
         return form.Controls.Find(name, true).Single();
     }
 
-    private static Codeeditor OpenEditor(Control control)
+    internal static Codeeditor OpenEditor(Control control)
     {
         control.ContextMenuStrip.Items[0].PerformClick();
         return Application.OpenForms.OfType<Codeeditor>().Last();

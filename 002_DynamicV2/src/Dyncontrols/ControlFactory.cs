@@ -303,7 +303,7 @@ namespace Dyncontrols
                     //如果该属性是串行化的就加入到序列化属性表中
                     try
                     {
-                        if (p.PropertyType.IsSerializable && p.PropertyType != typeof(Form[]))
+                        if (p.PropertyType.IsSerializable && p.PropertyType != typeof(Form[]) && p.PropertyType != typeof(Cursor))
                         {
                             propertyList.Add(p.Name, p.GetValue(ctrl));
                         }
