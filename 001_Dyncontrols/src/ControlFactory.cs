@@ -2,9 +2,11 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Windows.Forms;
 
@@ -65,12 +67,47 @@ namespace Dyncontrols
             }
         }
 
+        private class CBFormCtrlBinder : SerializationBinder
+        {
+            // A saved control holds its CBFormCtrl, the file's list of tuples, the Hashtable of property values
+            // and the values: enums, framework structs and these classes. Any other type is refused unbuilt.
+            private static readonly Type[] AllowedTypes =
+            {
+                typeof(CBFormCtrl), typeof(List<>), typeof(Tuple<,,>), typeof(string), typeof(Hashtable), typeof(Font), typeof(Bitmap),
+                typeof(Icon), typeof(Version), typeof(TableLayoutSettings)
+            };
+
+            private static readonly Assembly[] FrameworkAssemblies =
+            {
+                typeof(object).Assembly, typeof(Point).Assembly, typeof(Control).Assembly
+            };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = Type.GetType(typeName + ", " + assemblyName, true);
+                if (!IsAllowed(type))
+                    throw new SerializationException("Type not allowed in a saved control: " + type);
+                return type;
+            }
+
+            private static bool IsAllowed(Type type)
+            {
+                if (type.IsArray)
+                    return type.GetElementType() == typeof(object) || IsAllowed(type.GetElementType());
+                if (type.IsGenericType)
+                    return AllowedTypes.Contains(type.GetGenericTypeDefinition()) && type.GetGenericArguments().All(IsAllowed);
+                return type.IsEnum || AllowedTypes.Contains(type) || FrameworkAssemblies.Contains(type.Assembly)
+                    && (type.IsValueType || type.Namespace == "System.Globalization");
+            }
+        }
+
         private static Control CreateControl(string ctrlName, string partialName)
         {
             try
             {
                 Assembly asm = Assembly.LoadWithPartialName(partialName);
-                Type type = asm.GetType(partialName + "." + ctrlName);
+                Type type = asm?.GetType(partialName + "." + ctrlName) ?? AppDomain.CurrentDomain.GetAssemblies()
+                    .Select(loaded => loaded.GetType(partialName + "." + ctrlName)).First(found => found != null);
                 var createdCtrl = (Control)Activator.CreateInstance(type);
                 return createdCtrl;
 
@@ -190,7 +227,7 @@ namespace Dyncontrols
         public static Control Deserialize(byte[] Serializedcontrol)
         {
             MemoryStream pastedStream = new MemoryStream();
-            BinaryFormatter formatter = new BinaryFormatter();
+            BinaryFormatter formatter = new BinaryFormatter { Binder = new CBFormCtrlBinder() };
             pastedStream.Write(Serializedcontrol, 0, Serializedcontrol.Length);
             pastedStream.Seek(0, SeekOrigin.Begin);
 
@@ -216,7 +253,7 @@ namespace Dyncontrols
             var SerializeablecontrolList = new List<Tuple<CBFormCtrl, string, string>>();
             using (FileStream serializationFile = File.OpenRead(filename))
             {
-                BinaryFormatter formatter = new BinaryFormatter();
+                BinaryFormatter formatter = new BinaryFormatter { Binder = new CBFormCtrlBinder() };
                 // Deserialize the list.
                 SerializeablecontrolList = formatter.Deserialize(serializationFile) as List<Tuple<CBFormCtrl, string, string>>;
             }

@@ -1,5 +1,8 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Windows.Forms;
 using Dyncontrols;
 using Xunit;
@@ -25,6 +28,7 @@ public class ControlFactoryTests
         Assert.Equal("panel1", clone.Name);
         Assert.Equal(123, clone.Width);
         Assert.Empty(clone.Controls);
+        Assert.IsType<Widgets.Dial>(ControlFactory.CloneCtrl(new Widgets.Dial()));
     }
 
     [Fact]
@@ -49,6 +53,19 @@ public class ControlFactoryTests
     }
 
     [Fact]
+    public void BytesOrFileNamingAnotherTypeAreRefusedBeforeItIsBuilt()
+    {
+        var other = new MemoryStream();
+        new BinaryFormatter().Serialize(other, new NotAControl());
+        Assert.Throws<SerializationException>(() => ControlFactory.Deserialize(other.ToArray()));
+        var file = Path.GetTempFileName();
+        File.WriteAllBytes(file, other.ToArray());
+        Assert.Throws<SerializationException>(() => ControlFactory.Deserializefromfile(file));
+        File.Delete(file);
+        Assert.False(NotAControl.Built);
+    }
+
+    [Fact]
     public void FileRebuildsTheTreeWithParentLinks()
     {
         var form = new Form { Name = "form1", Text = "Saved" };
@@ -70,5 +87,25 @@ public class ControlFactoryTests
         File.Delete(file);
         Assert.Equal("panel1", panel.Name);
         Assert.Equal(2, panel.Controls.Count);
+    }
+}
+
+[Serializable]
+public class NotAControl
+{
+    public static bool Built;
+
+    [OnDeserialized]
+    private void Deserialized(StreamingContext context)
+    {
+        Built = true;
+    }
+}
+
+namespace Widgets
+{
+    // Its namespace is not the name of its assembly.
+    public class Dial : Label
+    {
     }
 }

@@ -3,9 +3,11 @@ using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Windows.Forms;
 
@@ -23,7 +25,8 @@ namespace Dyncontrols
             try
             {
                 Assembly assm = Assembly.LoadWithPartialName(partialName);
-                Type t = assm.GetType(partialName + "." + ctrlName);
+                Type t = assm?.GetType(partialName + "." + ctrlName) ?? AppDomain.CurrentDomain.GetAssemblies()
+                    .Select(loaded => loaded.GetType(partialName + "." + ctrlName)).First(found => found != null);
                 Control ctrl = (Control)Activator.CreateInstance(t);
                 return ctrl;
             }
@@ -159,10 +162,12 @@ namespace Dyncontrols
                 }
             }
             //序列化file
-            FileStream outFile = File.Create(filename);
-            BinaryFormatter formatter = new BinaryFormatter();
-            formatter.Serialize(outFile, List);
-            outFile.Close();
+            using (FileStream outFile = File.Create(filename))
+            {
+                BinaryFormatter formatter = new BinaryFormatter();
+                formatter.Serialize(outFile, List);
+                outFile.Close();
+            }
         }
         /// <summary>
         /// 反序列化
@@ -172,7 +177,7 @@ namespace Dyncontrols
         public static Control Deserialize(byte[] Serializedcontrol)
         {
             MemoryStream ms = new MemoryStream();
-            BinaryFormatter formatter = new BinaryFormatter();
+            BinaryFormatter formatter = new BinaryFormatter { Binder = new CBFormCtrlBinder() };
             ms.Write(Serializedcontrol, 0, Serializedcontrol.Length);
             ms.Seek(0, SeekOrigin.Begin);
             //得到反序列化后的控件
@@ -214,11 +219,13 @@ namespace Dyncontrols
         public static Control Deserializefromfile(string filename)
         {
             //读文件的内容，并且反序列化
-            FileStream fspar = File.OpenRead(filename);
             List<Tuple<CBFormCtrl, string, string>> DeserializedList = new List<Tuple<CBFormCtrl, string, string>>();
-            BinaryFormatter formatter = new BinaryFormatter();
-            DeserializedList =formatter.Deserialize(fspar) as List<Tuple<CBFormCtrl, string, string>>; ;
-            fspar.Close();
+            using (FileStream fspar = File.OpenRead(filename))
+            {
+                BinaryFormatter formatter = new BinaryFormatter { Binder = new CBFormCtrlBinder() };
+                DeserializedList =formatter.Deserialize(fspar) as List<Tuple<CBFormCtrl, string, string>>; ;
+                fspar.Close();
+            }
             //用反序列化后的内容构造出控件
             List<Tuple<Control, string, string>> Namedobjects = new List<Tuple<Control, string, string>>();
             foreach (Tuple<CBFormCtrl, string, string> i in DeserializedList)
@@ -262,6 +269,41 @@ namespace Dyncontrols
             else
                 first = Namedobjects.OrderByDescending(y => GetSelfAndChildrenRecursive(y.Item1).Count()).First().Item1;
             return first;
+        }
+        /// <summary>
+        /// 反序列化时只允许控件文件里会有的类型: CBFormCtrl, 文件的Tuple列表, 属性表Hashtable 和属性值
+        /// (枚举, framework 的结构和下面的类), 其他类型在建立之前就拒绝
+        /// </summary>
+        class CBFormCtrlBinder : SerializationBinder
+        {
+            static readonly Type[] AllowedTypes =
+            {
+                typeof(CBFormCtrl), typeof(List<>), typeof(Tuple<,,>), typeof(string), typeof(Hashtable), typeof(Font), typeof(Bitmap),
+                typeof(Icon), typeof(Version), typeof(TableLayoutSettings)
+            };
+
+            static readonly Assembly[] FrameworkAssemblies =
+            {
+                typeof(object).Assembly, typeof(Point).Assembly, typeof(Control).Assembly
+            };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type t = Type.GetType(typeName + ", " + assemblyName, true);
+                if (!IsAllowed(t))
+                    throw new SerializationException("Type not allowed in a saved control: " + t);
+                return t;
+            }
+
+            static bool IsAllowed(Type t)
+            {
+                if (t.IsArray)
+                    return t.GetElementType() == typeof(object) || IsAllowed(t.GetElementType());
+                if (t.IsGenericType)
+                    return AllowedTypes.Contains(t.GetGenericTypeDefinition()) && t.GetGenericArguments().All(IsAllowed);
+                return t.IsEnum || AllowedTypes.Contains(t) || FrameworkAssemblies.Contains(t.Assembly)
+                    && (t.IsValueType || t.Namespace == "System.Globalization");
+            }
         }
         [Serializable]
         class CBFormCtrl
