@@ -79,8 +79,6 @@ namespace DynamicV2
 
             
 
-            List<string> varnames = new List<string>();
-
             EventInfo[] Ev = Patient.GetType().GetEvents();
             Icon imageIcon = Icon.FromHandle(new Bitmap(new ToolboxBitmapAttribute(Ev[0].GetType()).GetImage(Ev[0]) ?? new Bitmap(16, 16)).GetHicon());
 
@@ -139,7 +137,7 @@ namespace DynamicV2
             };
 
             ToolTip1.SetToolTip(
-                (Control)this.treeView1,
+                this.treeView1,
                 "Hello");
             
             treeView1.NodeMouseDoubleClick +=
@@ -162,29 +160,26 @@ namespace DynamicV2
         {
             if (e.Node.Parent != null && e.Node.Parent.Text == "Events")
             {
-                List<System.Reflection.EventInfo> s = Patient.GetType().GetEvents().Where(y => y.Name == e.Node.Text).ToList();
+                List<System.Reflection.EventInfo> matchingevents = Patient.GetType().GetEvents().Where(y => y.Name == e.Node.Text).ToList();
 
 
-                string s1 = "\t\t\t" + Patient.Name + "." + e.Node.Text + "+=";
+                string subscription = "\t\t\t" + Patient.Name + "." + e.Node.Text + "+=";
                 string vars = "EventArgs e)";
-                if (s.Count == 1)
+                if (matchingevents.Count == 1)
                 {
-                    string s2 = s[0].EventHandlerType.Name;
+                    string handlertype = matchingevents[0].EventHandlerType.Name;
 
                     vars =
-                        s[0].EventHandlerType.GetMethod("Invoke").
+                        matchingevents[0].EventHandlerType.GetMethod("Invoke").
                             GetParameters()[1].ParameterType.Name + " e)";
 
 
-                    s1 = s1 + " new " + s2 + "(" + Patient.Name + "_" + e.Node.Text + ");";
+                    subscription = subscription + " new " + handlertype + "(" + Patient.Name + "_" + e.Node.Text + ");";
                 }
                 else
                 {
-                    s1 = s1 + "new EventHandler(" + Patient.Name + "_" + e.Node.Text + ");";
+                    subscription = subscription + "new EventHandler(" + Patient.Name + "_" + e.Node.Text + ");";
                 }
-
-                string s2f =
-                    "\n\t\t\t" + Patient.Name + "." + e.Node.Text + "-= " + Patient.Name + "_" + e.Node.Text + ";";
 
                 string methoddecl = "\r\n        protected void "
                                     + Patient.Name + "_" + e.Node.Text +
@@ -193,15 +188,15 @@ namespace DynamicV2
                                     vars +
                                     "\r\n        {\r\n            \r\n        }\r\n        ";
 
-                int inseri = this.syntaxEdit1.Text.IndexOf(Patient.Name + " =", 0);
-                int inseri2 = this.syntaxEdit1.Text.IndexOf("\n", inseri);
-                string tocontinue = syntaxEdit1.Text.Substring(inseri, inseri2 - inseri);
-                this.syntaxEdit1.Text = this.syntaxEdit1.Text.Remove(inseri, inseri2 - inseri);
-                this.syntaxEdit1.Text = this.syntaxEdit1.Text.Insert(inseri, tocontinue + "\n" + s1);
-                int inseri3 = this.syntaxEdit1.Text.IndexOf("//User Code:", 0);
-                int inseri4 = this.syntaxEdit1.Text.IndexOf("\n", inseri3);
+                int controlline = this.syntaxEdit1.Text.IndexOf(Patient.Name + " =", 0);
+                int controllineend = this.syntaxEdit1.Text.IndexOf("\n", controlline);
+                string tocontinue = syntaxEdit1.Text.Substring(controlline, controllineend - controlline);
+                this.syntaxEdit1.Text = this.syntaxEdit1.Text.Remove(controlline, controllineend - controlline);
+                this.syntaxEdit1.Text = this.syntaxEdit1.Text.Insert(controlline, tocontinue + "\n" + subscription);
+                int usercode = this.syntaxEdit1.Text.IndexOf("//User Code:", 0);
+                int usercodeend = this.syntaxEdit1.Text.IndexOf("\n", usercode);
 
-                this.syntaxEdit1.Text = this.syntaxEdit1.Text.Insert(inseri4, methoddecl);
+                this.syntaxEdit1.Text = this.syntaxEdit1.Text.Insert(usercodeend, methoddecl);
                 this.syntaxEdit1.Focus();
 
 
@@ -239,29 +234,29 @@ namespace DynamicV2
                 syntaxEdit1.Text.IndexOf("#region Declarations") + "#region Declarations".Length + 1;
             
           
-            int del2 = syntaxEdit1.Text.IndexOf("#endregion Declarations")-10;
+            int regionend = syntaxEdit1.Text.IndexOf("#endregion Declarations")-10;
 
 
-            string myform = get_varnames();
-            string myname = get_zuweisung();
+            string declarations_string = get_varnames();
+            string initialisation_string = get_zuweisung();
 
 
-            List<string> filterlist = syntaxEdit1.Text.Split('\n').ToList();
+            List<string> lines = syntaxEdit1.Text.Split('\n').ToList();
 
 
             List<string> funcstoinsert =
-                filterlist.Where(y => y.Contains("+= new")).ToList();
+                lines.Where(y => y.Contains("+= new")).ToList();
 
             string funcstring = string.Join("\n", funcstoinsert.ToArray()); 
 
 
 
-            string clls = myform +
-                "\r\n        //All initializations:\r\n        public void ControlInit(object Controlobj,List<Control> Customercollection )\r\n        {\r\n"+myname+funcstring+"\r\n        }";
+            string regiontext = declarations_string +
+                "\r\n        //All initializations:\r\n        public void ControlInit(object Controlobj,List<Control> Customercollection )\r\n        {\r\n"+initialisation_string+funcstring+"\r\n        }";
 
 
-            syntaxEdit1.Text = this.syntaxEdit1.Text.Remove(insertindex, del2 - insertindex);
-            syntaxEdit1.Text = this.syntaxEdit1.Text.Insert(insertindex,clls);
+            syntaxEdit1.Text = this.syntaxEdit1.Text.Remove(insertindex, regionend - insertindex);
+            syntaxEdit1.Text = this.syntaxEdit1.Text.Insert(insertindex,regiontext);
 
             
         }
@@ -286,7 +281,7 @@ namespace DynamicV2
         private string get_zuweisung()
         {
             string text = null;
-           IEnumerable<Control> ctrls = Patient.FindForm().GetSelfAndChildrenRecursive().AsEnumerable<Control>();
+           IEnumerable<Control> ctrls = Patient.FindForm().GetSelfAndChildrenRecursive();
                 
 
             int i = 0;
