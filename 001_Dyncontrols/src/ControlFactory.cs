@@ -194,9 +194,9 @@ namespace Dyncontrols
             return controlList;
         }
 
-        public static void Serializetofile(Control Serialize, string filename)
+        public static void Serializetofile(Control patient, string filename)
         {
-            var controlList = GetSelfAndChildrenRecursive(Serialize);
+            var controlList = GetSelfAndChildrenRecursive(patient);
 
             var SerializeablecontrolList = new List<Tuple<CBFormCtrl, string, string>>();
             foreach (Control ctrl in controlList)
@@ -260,22 +260,21 @@ namespace Dyncontrols
 
 
             var controlList = new List<Tuple<Control, string,string>>();
-            foreach (var Tuple in SerializeablecontrolList)
+            foreach (var savedTuple in SerializeablecontrolList)
             {
-                var cbCtrl = Tuple.Item1;
-                var hashId = Tuple.Item2;
-                var parentId = Tuple.Item3;
+                var cbCtrl = savedTuple.Item1;
+                var hashId = savedTuple.Item2;
+                var parentId = savedTuple.Item3;
                 var createdCtrl = CreateControl(cbCtrl.CtrlName, cbCtrl.PartialName);
                 SetControlProperties(createdCtrl, cbCtrl.PropertyList);
                 createdCtrl.Controls.Clear();
-                var createdTilec = new Tuple<Control, string,string>(createdCtrl, hashId,parentId);
-                controlList.Add(createdTilec);
+                var createdTuple = new Tuple<Control, string,string>(createdCtrl, hashId,parentId);
+                controlList.Add(createdTuple);
             }
 
             foreach (var createdTuple in controlList)
             {
                 var control = createdTuple.Item1;
-                var hashId = createdTuple.Item2;
                 var parentid = createdTuple.Item3;
                 var parentTuple = controlList.Where(y => y.Item2 == parentid).ToList();
                 if (parentid != "null" && parentTuple.Count == 1)

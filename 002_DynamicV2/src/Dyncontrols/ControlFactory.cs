@@ -140,32 +140,32 @@ namespace Dyncontrols
         /// <summary>
         /// 把控件clone到一个数据文件
         /// </summary>
-        /// <param name="Serialize"></param>
+        /// <param name="patient"></param>
         /// <param name="filename"></param>
-        public static void Serializetofile( Control Serialize, string filename)
+        public static void Serializetofile( Control patient, string filename)
         {
             //把控件内部里面的控件都拿出来
-            IEnumerable<Control> aa= GetSelfAndChildrenRecursive(Serialize);
+            IEnumerable<Control> controls= GetSelfAndChildrenRecursive(patient);
            //每个里面的内容clone到list
-            List<Tuple<CBFormCtrl, string, string>> List = new List<Tuple<CBFormCtrl, string, string>>();
-            foreach (Control i in aa)
+            List<Tuple<CBFormCtrl, string, string>> SerializedList = new List<Tuple<CBFormCtrl, string, string>>();
+            foreach (Control i in controls)
             {
                 //clone控件到一个Tuple item 加入到list
                 if (i.Parent != null)
                 {
-                    List.Add(new Tuple<CBFormCtrl, string, string>(new ControlFactory.CBFormCtrl(i), i.GetHashCode().ToString(), i.Parent.GetHashCode().ToString()));
+                    SerializedList.Add(new Tuple<CBFormCtrl, string, string>(new ControlFactory.CBFormCtrl(i), i.GetHashCode().ToString(), i.Parent.GetHashCode().ToString()));
 
                 }
                 else
                 {
-                    List.Add(new Tuple<CBFormCtrl, string, string>(new ControlFactory.CBFormCtrl(i), i.GetHashCode().ToString(), "null"));
+                    SerializedList.Add(new Tuple<CBFormCtrl, string, string>(new ControlFactory.CBFormCtrl(i), i.GetHashCode().ToString(), "null"));
                 }
             }
             //序列化file
             using (FileStream outFile = File.Create(filename))
             {
                 BinaryFormatter formatter = new BinaryFormatter();
-                formatter.Serialize(outFile, List);
+                formatter.Serialize(outFile, SerializedList);
                 outFile.Close();
             }
         }
@@ -220,11 +220,11 @@ namespace Dyncontrols
         {
             //读文件的内容，并且反序列化
             List<Tuple<CBFormCtrl, string, string>> DeserializedList = new List<Tuple<CBFormCtrl, string, string>>();
-            using (FileStream fspar = File.OpenRead(filename))
+            using (FileStream inFile = File.OpenRead(filename))
             {
                 BinaryFormatter formatter = new BinaryFormatter { Binder = new CBFormCtrlBinder() };
-                DeserializedList =formatter.Deserialize(fspar) as List<Tuple<CBFormCtrl, string, string>>; ;
-                fspar.Close();
+                DeserializedList =formatter.Deserialize(inFile) as List<Tuple<CBFormCtrl, string, string>>;
+                inFile.Close();
             }
             //用反序列化后的内容构造出控件
             List<Tuple<Control, string, string>> Namedobjects = new List<Tuple<Control, string, string>>();
@@ -247,7 +247,6 @@ namespace Dyncontrols
             {
                 //得到序列化后的内容到有用的变量中
                 Control ctrl = i.Item1;
-                string Id = i.Item2;
                 String parentid = i.Item3;
                 //得到parent的id
                 if (parentid == "null")
@@ -260,11 +259,11 @@ namespace Dyncontrols
                 }
             }
             //取出最根部的父节点一般来说是form对象 如果没有就把拥有子控件数目最多的当作除最根部的父节点
-            List<Tuple<Control, string, string>> parentnullls = Namedobjects.Where(y => y.Item3 == "null").ToList();
+            List<Tuple<Control, string, string>> parentnulls = Namedobjects.Where(y => y.Item3 == "null").ToList();
             Control first;
-            if (parentnullls.Count == 1)
+            if (parentnulls.Count == 1)
             {
-                first = parentnullls[0].Item1;
+                first = parentnulls[0].Item1;
             }
             else
                 first = Namedobjects.OrderByDescending(y => GetSelfAndChildrenRecursive(y.Item1).Count()).First().Item1;
